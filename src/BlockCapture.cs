@@ -8,8 +8,8 @@ using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 internal partial class BlockCapture : ISamplingDriver
 {
     /// <summary>
-    /// Owns the segment layout; every segment lookup goes through SetActiveSegment, which also
-    /// changes which segment is active.
+    /// Owns the segment layout; a read looks segments up through SetActiveSegment, which also
+    /// changes which segment is active, while a capture looks them up through the indexer.
     /// </summary>
     private readonly SegmentBuffer _memoryController;
     private readonly ChannelData[] _allChannels;
@@ -94,7 +94,7 @@ internal partial class BlockCapture : ISamplingDriver
                (captureNumber < nCaptures))
         {
             // Select segment to read
-            uint index = (segmentIndex + captureNumber) % _memoryController.SegmentCount();
+            uint index = (segmentIndex + captureNumber) % _memoryController.SegmentCount;
 
             Segment capture = _memoryController.SetActiveSegment(index);
 
@@ -139,8 +139,8 @@ internal partial class BlockCapture : ISamplingDriver
         foreach (ChannelData channel in _selectedChannels)
         {
             if ((channel.IsEnabled()) &&
-                (channel.GetSampleWindow().IsCapturing()) &&
-                _memoryController.SetActiveSegment(segmentIndex).GetChannelState(channel.GetNumber()).IsDisplayed())
+                (channel.GetSampleWindow().IsCapturing) &&
+                _memoryController.SetActiveSegment(segmentIndex)[channel.GetNumber()].IsDisplayed)
             {
                 masterChannel = channel;
             }
@@ -155,10 +155,10 @@ internal partial class BlockCapture : ISamplingDriver
             // A disabled channel's handle starts signalled, so WaitAll does not wait for a channel
             // that will never configure.
             samplesCollectDone[index] = new EventWaitHandle(!channel.IsEnabled(), EventResetMode.ManualReset);
-            channel.SetSampleWindow(_memoryController.SetActiveSegment(segmentIndex).GetChannelState(channel.GetNumber()));
+            channel.SetSampleWindow(_memoryController.SetActiveSegment(segmentIndex)[channel.GetNumber()]);
             if ((masterChannel != null) && (channel != masterChannel))
             {
-                channel.GetSampleWindow().SetSampleSeries(_memoryController.SetActiveSegment(segmentIndex).GetChannelState(masterChannel.GetNumber()).GetSampleSeries());
+                channel.GetSampleWindow().SampleSeries = _memoryController.SetActiveSegment(segmentIndex)[masterChannel.GetNumber()].SampleSeries;
             }
 
             // Configure signals this handle when it finishes, which releases the WaitAll below.
@@ -173,7 +173,7 @@ internal partial class BlockCapture : ISamplingDriver
                 c.Configure(startIndex, samplesToCollect, this._samplesUnitFactorMode, this._downSampleMode);
             };
 
-            ThreadPoolQueue.Enqueue(callback, channel);
+            ThreadPool.QueueUserWorkItem(callback, channel);
             index++;
         }
 
@@ -214,7 +214,7 @@ internal partial class BlockCapture : ISamplingDriver
     {
         timeIndisposedMs = 0;
         // The segment count must be between 1 and the number of segments in memory.
-        if (_segmentCount < 1 || _segmentCount > this._memoryController.SegmentCount())
+        if (_segmentCount < 1 || _segmentCount > this._memoryController.SegmentCount)
         {
             return StandardDriverStatusCode.VELBEBEX_NOT_ENOUGH_SEGMENTS;
         }
@@ -241,8 +241,8 @@ internal partial class BlockCapture : ISamplingDriver
         // Configures each segment to be filled, wrapping from the active segment to the first one.
         for (int i = 0; i < _segmentCount; i++)
         {
-            uint index = (uint)((_memoryController.ActiveSegment() + i) % _memoryController.SegmentCount());
-            Segment capture = _memoryController.SetActiveSegment(index);
+            uint index = (uint)((_memoryController.ActiveSegment + i) % _memoryController.SegmentCount);
+            Segment capture = _memoryController[index];
             foreach (ChannelData channel in _selectedChannels)
             {
                 capture.Configure(channel.GetNumber(), channel.IsEnabled(), _channelRange);
@@ -273,11 +273,11 @@ internal partial class BlockCapture : ISamplingDriver
         _streamingCompleted = new EventWaitHandle(false, EventResetMode.ManualReset);
 
         // Start acquisition
-        ThreadPoolQueue.Enqueue(new WaitCallback(Acquire), _activateAutoTriggerHandle);
+        ThreadPool.QueueUserWorkItem(new WaitCallback(Acquire), _activateAutoTriggerHandle);
         _activateAutoTriggerHandle.WaitOne();
 
         // Activate autoTrigger
-        ThreadPoolQueue.Enqueue(new WaitCallback(ActivateAutoTrigger), _activateAutoTriggerHandle);
+        ThreadPool.QueueUserWorkItem(new WaitCallback(ActivateAutoTrigger), _activateAutoTriggerHandle);
         _activateAutoTriggerHandle.WaitOne();
 
         return StandardDriverStatusCode.VELBEBEX_OK;
@@ -463,10 +463,40 @@ internal partial class BlockCapture : ISamplingDriver
                 _currentMilliSecondDelay = -1;
                 foreach (ChannelData channel in _selectedChannels)
                 {
-                    channel.GetSampleWindow().SetIsDisplayed(!value);
+                    channel.GetSampleWindow().IsDisplayed = !value;
                 }
             }
         }
+    }
+
+    /// <summary>
+    /// Fills _segmentCount segments from the active one, wrapping, until the run finishes: each
+    /// selected channel's generator captures into the segment's state for that channel.
+    /// </summary>
+    private void Acquire(object resetEvent)
+    {
+        EventWaitHandle doEvent = resetEvent as EventWaitHandle;
+        if (doEvent != null)
+        {
+            // Lets StartSampling queue the auto-trigger worker.
+            doEvent.Set();
+        }
+
+        for (uint i = 0; (i < _segmentCount) && !_acquisitionHasFinished; i++)
+        {
+            Segment capture = _memoryController[(_memoryController.ActiveSegment + i) % _memoryController.SegmentCount];
+            for (int k = 0; k < _selectedChannels.Length; k++)
+            {
+                ChannelData channel = _selectedChannels[k];
+                ChannelState window = capture[channel.GetNumber()];
+                channel.SetSampleWindow(window);
+                window.Range = channel.GetRange();
+                channel.GetGenerator().Generate(channel.GetTrigger(), _triggerController, _samplesCollectDone[k], window, _timeInterval, 0);
+            }
+            WaitHandle.WaitAll(_samplesCollectDone);
+            _capturesCompleted++;
+        }
+        _streamingCompleted.Set();
     }
 
     /// <summary>

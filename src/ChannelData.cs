@@ -72,8 +72,8 @@ public class ChannelData
         // Gives each channel a different noise level, offset by its number plus a random fraction.
         this._noise = (((int)channel) + 1d + _AverageOffsetValue.NextDouble()) * 3E+17;
         _generator = new SignalGenerator();
-        _generator.AddConverter(new SampleConverter(ProcessSample));
-        _generator.AddSampleWriter(new SampleWriter(TryWriteSample));
+        _generator.AddConverter(new SampleConverter(CalculateValue));
+        _generator.AddSampleWriter(new SampleWriter(CheckPopulateDoneWithLockIgnore));
         _trigger = new ChannelTrigger();
         _number = channel;
         SetRange(range);
@@ -84,6 +84,12 @@ public class ChannelData
         _bufferOldAverage = new short[2][];
         _bufferOldDecimate = new short[2][];
         _bufferOldDistribution = new short[2][];
+        // Nothing bounds a block capture beyond the installed buffers.
+        _sampleLimit = uint.MaxValue;
+        _aggregateRing = new short[][] { new short[100000], new short[100000] };
+        _averageRing = new short[100000];
+        _decimateRing = new short[100000];
+        _overflowRing = new short[100000];
     }
 
     public SignalGenerator GetGenerator()
@@ -271,7 +277,7 @@ public class ChannelData
                     _bufferOld[0][this.GetSamplesCollected() + this._samplesCollected] = CalculateValue(this._maximum, ref this._measurementOverflowFlags);
                 }
                 // Update decimated buffer
-                if (_update && ((_downSampleFactorMode & L.AcquisitionMode.Decimate) == L.AcquisitionMode.Decimate))
+                if (((_downSampleFactorMode & L.AcquisitionMode.Decimate) == L.AcquisitionMode.Decimate))
                 {
                     if (_bufferOldDecimate[0] != null)
                     {
@@ -289,11 +295,11 @@ public class ChannelData
                 {
                     if (_bufferOldAverage[0] != null)
                     {
-                        this._bufferOldAverage[0][this.GetSamplesCollected() + this._samplesCollected] = (short)(_sampleSum / (float)divisor);
+                        this._bufferOldAverage[0][this.GetSamplesCollected() + this._samplesCollected] = CalculateValue(_sampleSum / (float)divisor, ref this._measurementOverflowFlags);
                     }
                     if (_bufferOldAverage[1] != null)
                     {
-                        this._bufferOldAverage[1][this.GetSamplesCollected() + this._samplesCollected] = (short)(_sampleSum / (float)divisor);
+                        this._bufferOldAverage[1][this.GetSamplesCollected() + this._samplesCollected] = CalculateValue(_sampleSum / (float)divisor, ref this._measurementOverflowFlags);
                     }
                 }
                 this._totalGeneratedSamples = this.GetSamplesCollected() + 1;
@@ -350,7 +356,7 @@ public class ChannelData
                 _bufferOld[0][this.GetSamplesCollected() + this._samplesCollected] = (short)this._maximum;
             }
             // Update decimated buffer
-            if (_update && ((_downSampleFactorMode & L.AcquisitionMode.Decimate) == L.AcquisitionMode.Decimate))
+            if (((_downSampleFactorMode & L.AcquisitionMode.Decimate) == L.AcquisitionMode.Decimate))
             {
                 if (_bufferOldDecimate[0] != null)
                 {
@@ -502,7 +508,7 @@ public class ChannelData
         _maximum = _negativeLimit;
 
         uint collect = maxTotalNumberOfSamples;
-        _samplesCollected += _generator.StreamSamples((float)_trigger.GetTriggerSettings().GetLevel(), startIndex + _samplesCollected, collect, temp);
+        _samplesCollected += _generator.StreamSamples((float)_trigger.GetTriggerSettings().GetThresholdMajor(), startIndex + _samplesCollected, collect, temp);
         this.GetCompletionHandle().Set();
     }
 
@@ -524,8 +530,8 @@ public class ChannelData
 
     public void ReattachHandlers()
     {
-        GetGenerator().RemoveConverter(new SampleConverter(this.ProcessSample));
-        _generator.AddSampleWriter(new SampleWriter(this.TryWriteSample));
+        GetGenerator().RemoveConverter(new SampleConverter(this.CalculateValue));
+        _generator.AddSampleWriter(new SampleWriter(this.CheckPopulateDoneWithLockIgnore));
         GetGenerator().Stop();
     }
 
@@ -650,7 +656,7 @@ public class ChannelData
                 }
             }
             // Update decimated buffer
-            if ((_update) && ((_downSampleFactorMode & L.AcquisitionMode.Decimate) == L.AcquisitionMode.Decimate) && (_decimateRing != null))
+            if (((_downSampleFactorMode & L.AcquisitionMode.Decimate) == L.AcquisitionMode.Decimate) && (_decimateRing != null))
             {
                 _decimateRing[_averageSlot] = _streamDecimate;
             }

@@ -1,5 +1,6 @@
 using System;
-using Pico.Common.DalDefinitions;
+using Velbebex.Common.DalDefinitions;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 /// <summary>
 /// Represents a buffer for capturing data.
@@ -88,10 +89,11 @@ public class ChannelState
     }
 
     /// <summary>
-    /// Write-only. It is read back only through SampleCount.
+    /// Weight of the noise table in the generated samples.
     /// </summary>
     public float Scale
     {
+        get { return scale; }
         set { scale = value; }
     }
 
@@ -185,6 +187,16 @@ public class ChannelState
         IsCapturing = false;
         offset = 0.0f;
         Position = 0;
+    }
+
+    public int GetStartIndex()
+    {
+        return (int)FirstSample;
+    }
+
+    public int GetEndIndex()
+    {
+        return (int)Position;
     }
 
     public float ReadSample(ulong index)

@@ -1,3 +1,5 @@
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
+
 /// <summary>
 /// Per-channel trigger configuration. While the channel is disabled, its getters report None or
 /// range index 0.
@@ -8,7 +10,7 @@ public class ChannelTrigger
 
     private L.ChannelState state;
 
-    private L.RangeSettings range;
+    private L.RangeSetting range;
 
     private uint sampleOffset;
 
@@ -52,9 +54,14 @@ public class ChannelTrigger
         return result;
     }
 
-    public L.RangeSettings GetRange()
+    public L.RangeSetting GetRange()
     {
         return this.range;
+    }
+
+    public L.ChannelMode GetMode()
+    {
+        return this.config.Mode;
     }
 
     public uint GetSampleOffset()
@@ -71,7 +78,7 @@ public class ChannelTrigger
     /// The state is always stored, but config, range and offset are updated only when the new state
     /// is enabled, so a disabled channel keeps its old values. Always returns Ok.
     /// </summary>
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode Configure(L.ChannelConfig config, L.ChannelState state, L.RangeSettings range, uint sampleOffset)
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode Configure(L.ChannelConfig config, L.ChannelState state, L.RangeSetting range, uint sampleOffset)
     {
         this.state = state;
         if (this.IsEnabled())
@@ -80,7 +87,7 @@ public class ChannelTrigger
             this.range = range;
             this.sampleOffset = sampleOffset;
         }
-        return Pico.Common.DalDefinitions.StandardDriverStatusCode.Ok;
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK;
     }
 
     public void Disable()
@@ -158,6 +165,21 @@ public class ChannelTrigger
         public ushort GetHysteresisMinor()
         {
             return this.hysteresisMinor;
+        }
+
+        public bool IsTimeWindowUsed()
+        {
+            return this.offsetTime != 0;
+        }
+
+        public int GetTimeWindowSize()
+        {
+            return (int)(this.offsetTime * this.sampleRateHz);
+        }
+
+        public int GetSegmentSize()
+        {
+            return (int)this.triggerSample;
         }
 
         public short GetCurrentLevel()

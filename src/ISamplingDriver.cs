@@ -1,27 +1,28 @@
 using System;
-using Pico.Common.DalDefinitions;
+using Velbebex.Common.DalDefinitions;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 /// <summary>
 /// Driver operations the host calls; the status codes follow the device driver conventions.
 /// </summary>
 internal interface ISamplingDriver
 {
-    Pico.Common.DalDefinitions.StandardDriverStatusCode Stop();
+    Velbebex.Common.DalDefinitions.StandardDriverStatusCode Stop();
 
-    Pico.Common.DalDefinitions.StandardDriverStatusCode StartSampling(TriggerController triggerController, out int timeIndisposedMs);
+    Velbebex.Common.DalDefinitions.StandardDriverStatusCode StartSampling(TriggerController triggerController, out int timeIndisposedMs);
 
     uint AutoTriggerTime { set; }
 
     bool Ready { get; set; }
 
-    Pico.Common.DalDefinitions.StandardDriverStatusCode LatestValues(L.ReadyStreamingCallback lpReady, nint pParameter);
+    Velbebex.Common.DalDefinitions.StandardDriverStatusCode LatestValues(L.ReadyStreamingCallback lpReady, nint pParameter);
 
     /// <summary>
     /// Returns Busy or NoSamplesAvailable, with nothing copied, when NoOfValues does.
     /// </summary>
-    Pico.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint noOfSamples, uint segmentIndex, out short overflow);
+    Velbebex.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint noOfSamples, uint segmentIndex, out short overflow);
 
-    Pico.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint nSamples, uint segmentIndex, short[] overflow, uint nCaptures);
+    Velbebex.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint nSamples, uint segmentIndex, short[] overflow, uint nCaptures);
 
     uint PreTriggerSamples { get; set; }
 
@@ -49,5 +50,5 @@ internal interface ISamplingDriver
 
     void DownSamplingMode(uint downSample, L.AcquisitionMode mode);
 
-    Pico.Common.DalDefinitions.StandardDriverStatusCode NoOfValues(out uint noOfValues);
+    Velbebex.Common.DalDefinitions.StandardDriverStatusCode NoOfValues(out uint noOfValues);
 }

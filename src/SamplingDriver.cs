@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 internal partial class SamplingDriver : ISamplingDriver
 {
@@ -24,7 +25,7 @@ internal partial class SamplingDriver : ISamplingDriver
     /// <summary>
     /// Busy-waits until the sampling thread ends, so it must not be called from that thread.
     /// </summary>
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode Stop()
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode Stop()
     {
         this.sampling = false;
         this.ShutdownChannels(true);
@@ -35,7 +36,7 @@ internal partial class SamplingDriver : ISamplingDriver
                 Thread.Sleep(0);
             }
         }
-        return Pico.Common.DalDefinitions.StandardDriverStatusCode.Ok;
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK;
     }
 
     private readonly object sampleLock = new object();
@@ -62,6 +63,43 @@ internal partial class SamplingDriver : ISamplingDriver
     }
 
     /// <summary>
+    /// Prepares each enabled channel's window in the active segment and starts the sampling
+    /// thread; the samples are then read through LatestValues.
+    /// </summary>
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode StartSampling(TriggerController triggerController, out int timeIndisposedMs)
+    {
+        timeIndisposedMs = 0;
+        Segment segment = this.segmentBuffer[this.segmentBuffer.ActiveSegment];
+        this.activeChannels = Array.FindAll(this.channels, channel => channel.IsEnabled());
+        foreach (ChannelData channel in this.activeChannels)
+        {
+            segment.Configure(channel.GetNumber(), true, channel.GetRange());
+            ChannelState window = segment[channel.GetNumber()];
+            channel.SetSampleWindow(window);
+            channel.GetGenerator().GenerateDefault(channel.GetTrigger(), triggerController, window, this.interval, 0ul);
+            channel.Reset(this.downSampleRatio, this.downSampleMode, this.overviewBufferSize);
+        }
+        this.triggerController = triggerController;
+        this.waitForTrigger = triggerController.HasHandler();
+        this.samplesGenerated = 0u;
+        this.readIndex = 0u;
+        this.valuesAvailable = 0u;
+        this.triggerIndex = -1L;
+        this.triggerSampleIndex = 0u;
+        this.wrappedTriggerIndex = 0u;
+        this.triggerReached = false;
+        this.triggerWrapped = false;
+        this.stopped = false;
+        this.shutDown = false;
+        this.busy = true;
+        this.sampling = true;
+        this.lastRead = DateTime.Now;
+        this.samplingThread = new Thread(this.SamplingLoop);
+        this.samplingThread.Start();
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK;
+    }
+
+    /// <summary>
     /// Runs only once per driver until shutDown is cleared; later calls do nothing.
     /// </summary>
     public void ShutdownChannels(bool hide)
@@ -73,7 +111,7 @@ internal partial class SamplingDriver : ISamplingDriver
                 this.shutDown = true;
                 foreach (ChannelData channel in this.activeChannels)
                 {
-                    channel.GetSampleWindow().SetIsDisplayed(!hide);
+                    channel.GetSampleWindow().IsDisplayed = !hide;
                 }
                 // After an auto-stop, all generated samples count as available; otherwise only
                 // those already read, scaled by the down-sample ratio.
@@ -159,7 +197,7 @@ internal partial class SamplingDriver : ISamplingDriver
     /// ×100 = ns) divided by the interval, then by the down-sample ratio, and reports them through
     /// lpReady.
     /// </summary>
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode LatestValues(L.ReadyStreamingCallback lpReady, nint pParameter)
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode LatestValues(L.ReadyStreamingCallback lpReady, nint pParameter)
     {
         DateTime now = DateTime.Now;
         // Once stopped, elapsed time is zero, so no new samples are pulled.
@@ -176,12 +214,12 @@ internal partial class SamplingDriver : ISamplingDriver
         bool wrapped = false;
         foreach (ChannelData channel in this.activeChannels)
         {
-            if (channel.IsActive())
+            if (channel.IsEnabled())
             {
-                wrapped = channel.IsWrapped();
+                wrapped = channel.IsFull();
                 channel.ResetFull();
                 // The write index of the last active channel is used as the start of this batch.
-                startIndex = channel.GetWriteIndex();
+                startIndex = channel.GetSamplesCollected();
             }
         }
         bool triggered = false;
@@ -193,7 +231,7 @@ internal partial class SamplingDriver : ISamplingDriver
             {
                 foreach (ChannelData channel in this.activeChannels)
                 {
-                    if (channel.IsActive())
+                    if (channel.IsEnabled())
                     {
                         if (!channel.ReadSample(this.readIndex, ref overflow))
                         {
@@ -202,7 +240,7 @@ internal partial class SamplingDriver : ISamplingDriver
                         if (!this.triggerReached && (long)this.readIndex == this.triggerIndex)
                         {
                             this.triggerReached = true;
-                            triggerAt = channel.GetWriteIndex() - startIndex;
+                            triggerAt = channel.GetSamplesCollected() - startIndex;
                             triggered = true;
                         }
                     }
@@ -223,23 +261,23 @@ internal partial class SamplingDriver : ISamplingDriver
         }
         foreach (ChannelData channel in this.activeChannels)
         {
-            if (channel.IsActive())
+            if (channel.IsEnabled())
             {
-                if (channel.IsWrapped())
+                if (channel.IsFull())
                 {
                     // After wrapping, only the tail up to capacity is reported; the trigger index
                     // is remapped when it lies beyond the end.
-                    count = channel.GetCapacity() - startIndex;
-                    if (triggered && startIndex + triggerAt > channel.GetCapacity())
+                    count = channel.GetMaxTotalNumberOfSamples() - startIndex;
+                    if (triggered && startIndex + triggerAt > channel.GetMaxTotalNumberOfSamples())
                     {
                         this.triggerWrapped = true;
-                        this.wrappedTriggerIndex = (triggerAt + startIndex) % channel.GetCapacity();
+                        this.wrappedTriggerIndex = (triggerAt + startIndex) % channel.GetMaxTotalNumberOfSamples();
                         triggered = false;
                     }
                 }
                 else
                 {
-                    count = channel.GetWriteIndex() - (wrapped ? 0u : startIndex);
+                    count = channel.GetSamplesCollected() - (wrapped ? 0u : startIndex);
                 }
                 break;
             }
@@ -275,20 +313,20 @@ internal partial class SamplingDriver : ISamplingDriver
                 this.Stop();
             }
         }
-        lpReady(DeviceCodes.GetHandle(this.handle), (int)count, wrapped ? 0u : startIndex, overflow, triggerAt, ConversionHelper.ToInt16(triggered), ConversionHelper.ToInt16(this.stopped), pParameter);
-        return Pico.Common.DalDefinitions.StandardDriverStatusCode.Ok;
+        lpReady(DeviceCodes.GetHandle(this.handle), (int)count, wrapped ? 0u : startIndex, overflow, triggerAt, Convert.ToInt16(triggered), Convert.ToInt16(this.stopped), pParameter);
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK;
     }
 
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode NoOfValues(out uint noOfValues)
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode NoOfValues(out uint noOfValues)
     {
         noOfValues = 0u;
         if (this.busy)
         {
-            return Pico.Common.DalDefinitions.StandardDriverStatusCode.Busy;
+            return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_BUSY;
         }
         if (this.valuesAvailable == 0u)
         {
-            return Pico.Common.DalDefinitions.StandardDriverStatusCode.NoSamplesAvailable;
+            return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_NO_SAMPLES_AVAILABLE;
         }
         noOfValues = this.valuesAvailable;
         if (this.waitForTrigger && !this.stopped)
@@ -304,15 +342,15 @@ internal partial class SamplingDriver : ISamplingDriver
         }
         // Never reports more than pre+post samples.
         noOfValues = Math.Min(noOfValues, (this.postTriggerSamples + (this.preTriggerSamples)));
-        return Pico.Common.DalDefinitions.StandardDriverStatusCode.Ok;
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK;
     }
 
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint noOfSamples, uint segmentIndex, out short overflow)
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint noOfSamples, uint segmentIndex, out short overflow)
     {
         overflow = 0;
         uint available;
-        Pico.Common.DalDefinitions.StandardDriverStatusCode status = this.NoOfValues(out available);
-        if (status == Pico.Common.DalDefinitions.StandardDriverStatusCode.Ok)
+        Velbebex.Common.DalDefinitions.StandardDriverStatusCode status = this.NoOfValues(out available);
+        if (status == Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK)
         {
             uint end = Math.Min(noOfSamples, available);
             // Treats a ratio of 0 as 1, which also makes later divisions in LatestValues safe.
@@ -322,7 +360,7 @@ internal partial class SamplingDriver : ISamplingDriver
             }
             foreach (ChannelData channel in this.activeChannels)
             {
-                if (channel.IsActive())
+                if (channel.IsEnabled())
                 {
                     channel.Reset(this.downSampleRatio, this.downSampleMode, uint.MaxValue);
                 }
@@ -338,22 +376,22 @@ internal partial class SamplingDriver : ISamplingDriver
             {
                 foreach (ChannelData channel in this.activeChannels)
                 {
-                    if (channel.IsActive())
+                    if (channel.IsEnabled())
                     {
                         channel.ProcessSample((uint)(first + (long)index), ref overflow);
                     }
                 }
             }
             // Always reports the full available count as stopped, whatever range was requested.
-            this.readyStreaming(DeviceCodes.GetHandle(this.handle), (int)available, 0u, overflow, 0u, ConversionHelper.ToInt16(false), ConversionHelper.ToInt16(true), this.parameter);
+            this.readyStreaming(DeviceCodes.GetHandle(this.handle), (int)available, 0u, overflow, 0u, Convert.ToInt16(false), Convert.ToInt16(true), this.parameter);
         }
         return status;
     }
 
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint nSamples, uint segmentIndex, short[] overflow, uint nCaptures)
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode GetValues(uint startIndex, ref uint nSamples, uint segmentIndex, short[] overflow, uint nCaptures)
     {
         nSamples = 0u;
-        return Pico.Common.DalDefinitions.StandardDriverStatusCode.NotUsed;
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_NOT_USED;
     }
 
     public uint PreTriggerSamples
@@ -461,16 +499,16 @@ internal partial class SamplingDriver : ISamplingDriver
     /// <summary>
     /// Same rules as NoOfValues.
     /// </summary>
-    public Pico.Common.DalDefinitions.StandardDriverStatusCode CountAvailableValues(out uint count)
+    public Velbebex.Common.DalDefinitions.StandardDriverStatusCode CountAvailableValues(out uint count)
     {
         count = 0u;
         if (this.busy)
         {
-            return Pico.Common.DalDefinitions.StandardDriverStatusCode.Busy;
+            return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_BUSY;
         }
         if (this.valuesAvailable == 0u)
         {
-            return Pico.Common.DalDefinitions.StandardDriverStatusCode.NoSamplesAvailable;
+            return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_NO_SAMPLES_AVAILABLE;
         }
         count = this.valuesAvailable;
         if (this.waitForTrigger && !this.stopped)
@@ -485,7 +523,7 @@ internal partial class SamplingDriver : ISamplingDriver
             }
         }
         count = Math.Min(count, this.postTriggerSamples + this.preTriggerSamples);
-        return Pico.Common.DalDefinitions.StandardDriverStatusCode.Ok;
+        return Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK;
     }
 
     /// <summary>
@@ -502,7 +540,7 @@ internal partial class SamplingDriver : ISamplingDriver
                 bool written = true;
                 foreach (ChannelData channel in this.activeChannels)
                 {
-                    if (channel.IsActive())
+                    if (channel.IsEnabled())
                     {
                         written = channel.TryWriteSample(this.samplesGenerated);
                         if (!written)
@@ -540,7 +578,7 @@ internal partial class SamplingDriver : ISamplingDriver
         // Stop.
         foreach (ChannelData channel in this.activeChannels)
         {
-            if (channel.IsActive())
+            if (channel.IsEnabled())
             {
                 channel.Flush();
             }

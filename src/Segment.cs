@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 /// <summary>
 /// Represents a segment of data.
@@ -78,15 +79,15 @@ public class Segment
         var buffers = modeBuffers[channel];
         switch (mode)
         {
-            // None is treated as Normal here and in SetSamples.
+            // None is treated as Decimate here and in SetSamples.
             case L.AcquisitionMode.None:
-            case L.AcquisitionMode.Normal:
+            case L.AcquisitionMode.Decimate:
                 return buffers.NormalPrimary;
             case L.AcquisitionMode.Average:
                 return buffers.AveragePrimary;
-            case L.AcquisitionMode.MinMax:
+            case L.AcquisitionMode.Aggregate:
                 return buffers.MinMaxPrimary;
-            case L.AcquisitionMode.Envelope:
+            case L.AcquisitionMode.Distribution:
                 return buffers.EnvelopePrimary;
             default:
                 throw new ArgumentOutOfRangeException("mode");
@@ -104,13 +105,13 @@ public class Segment
         switch (mode)
         {
             // Unlike GetSamples, mode None is not accepted here and throws.
-            case L.AcquisitionMode.Normal:
+            case L.AcquisitionMode.Decimate:
                 return buffers.NormalBuffers;
             case L.AcquisitionMode.Average:
                 return buffers.AverageBuffers;
-            case L.AcquisitionMode.MinMax:
+            case L.AcquisitionMode.Aggregate:
                 return buffers.MinMaxBuffers;
-            case L.AcquisitionMode.Envelope:
+            case L.AcquisitionMode.Distribution:
                 return buffers.EnvelopeBuffers;
             default:
                 throw new ArgumentOutOfRangeException("mode");
@@ -131,7 +132,7 @@ public class Segment
         switch (mode)
         {
             case L.AcquisitionMode.None:
-            case L.AcquisitionMode.Normal:
+            case L.AcquisitionMode.Decimate:
                 buffers.NormalPrimary = primary;
                 buffers.NormalSecondary = secondary;
                 break;
@@ -139,11 +140,11 @@ public class Segment
                 buffers.AveragePrimary = primary;
                 buffers.AverageSecondary = secondary;
                 break;
-            case L.AcquisitionMode.MinMax:
+            case L.AcquisitionMode.Aggregate:
                 buffers.MinMaxPrimary = primary;
                 buffers.MinMaxSecondary = secondary;
                 break;
-            case L.AcquisitionMode.Envelope:
+            case L.AcquisitionMode.Distribution:
                 buffers.EnvelopePrimary = primary;
                 buffers.EnvelopeSecondary = secondary;
                 break;

@@ -1,4 +1,5 @@
-using Pico.Common.DalDefinitions;
+using Velbebex.Common.DalDefinitions;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 /// <summary>
 /// The `SegmentBuffer` class represents a buffer that stores multiple segments of equal sizes.
@@ -48,7 +49,7 @@ public class SegmentBuffer
         // When the count is over the limit, the current segments and active index stay as they are
         // and maxSamples stays 0.
         if (segments > maxSegments)
-            return StandardDriverStatusCode.TooManySegments;
+            return StandardDriverStatusCode.VELBEBEX_TOO_MANY_SEGMENTS;
         uint size = ComputeSegmentSize(segments);
         // This replaces the whole array, so earlier segments and their channel states and sample
         // buffers are dropped.
@@ -62,7 +63,7 @@ public class SegmentBuffer
         // array.
         ActiveSegment = 0;
         maxSamples = (int)size;
-        return StandardDriverStatusCode.Ok;
+        return StandardDriverStatusCode.VELBEBEX_OK;
     }
 
     public uint ComputeSegmentSize(uint segments)
@@ -132,6 +133,15 @@ public class SegmentBuffer
     {
         get { return activeSegment; }
         set { activeSegment = value; }
+    }
+
+    /// <summary>
+    /// Makes the segment at the index the active one and returns it.
+    /// </summary>
+    public Segment SetActiveSegment(uint index)
+    {
+        ActiveSegment = index;
+        return segments[index];
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 /// <summary>
 /// Turns a voltage into a sample code; the overflow argument is passed by reference so the
@@ -55,9 +56,9 @@ public partial class SignalGenerator
 
     private bool isAlive;
 
-    private Pico.Common.DalDefinitions.WaveType waveType;
+    private Velbebex.Common.DalDefinitions.WaveType waveType;
 
-    private Pico.Common.DalDefinitions.Coupling coupling;
+    private Velbebex.Common.DalDefinitions.Coupling coupling;
 
     private ChannelTrigger channelTrigger;
 
@@ -113,7 +114,7 @@ public partial class SignalGenerator
 
     private double sampleInterval;
 
-    private L.RangeSettings range;
+    private L.RangeSetting range;
 
     private bool sweepUp;
 
@@ -124,6 +125,10 @@ public partial class SignalGenerator
     private bool blockComplete;
 
     private bool streaming;
+
+    private short primaryCapture;
+
+    private short secondaryCapture;
 
     /// <summary>
     /// The constructor starts the worker thread at once; Stop must be called to end it.
@@ -151,14 +156,14 @@ public partial class SignalGenerator
         this.running = running;
     }
 
-    public void Generate(ChannelTrigger channelTrigger, TriggerController trigger, System.Threading.EventWaitHandle completionHandle, SampleWindow window, double interval, ulong startSample)
+    public void Generate(ChannelTrigger channelTrigger, TriggerController trigger, System.Threading.EventWaitHandle completionHandle, ChannelState window, double interval, ulong startSample)
     {
         this.Prepare(completionHandle, trigger, channelTrigger, window, interval, startSample);
         this.generating = true;
         this.wakeEvent.Set();
     }
 
-    public void GenerateDefault(ChannelTrigger channelTrigger, TriggerController trigger, SampleWindow window, double interval, ulong startSample)
+    public void GenerateDefault(ChannelTrigger channelTrigger, TriggerController trigger, ChannelState window, double interval, ulong startSample)
     {
         this.suppressed = false;
         this.Prepare((System.Threading.EventWaitHandle)null, trigger, channelTrigger, window, interval, startSample);
@@ -174,7 +179,57 @@ public partial class SignalGenerator
         }
     }
 
-    public bool SetWaveform(float frequency, float amplitude, float offset, Pico.Common.DalDefinitions.WaveType waveType)
+    /// <summary>
+    /// Keeps the capture's arguments, draws a new phase and records the generator's settings into
+    /// the window, where StreamSamples reads them back.
+    /// </summary>
+    private void Prepare(System.Threading.EventWaitHandle completionHandle, TriggerController trigger, ChannelTrigger channelTrigger, ChannelState window, double interval, ulong startSample)
+    {
+        this.completionHandle = completionHandle;
+        this.trigger = trigger;
+        this.channelTrigger = channelTrigger;
+        this.source = window;
+        this.sampleInterval = interval;
+        this.sampleOffset = startSample;
+        this.phase = this.GetRandomPhase();
+        window.Waveform = this.waveType;
+        window.InputCoupling = this.coupling;
+        window.Threshold = this.GetGain();
+        window.Amplitude = this.amplitude;
+        window.TriggerLevel = this.offset;
+        // Phase step per sample; the interval is in nanoseconds.
+        window.Maximum = 6.283185307179586 * this.frequency * interval * 1E-09;
+        window.FirstSample = startSample;
+        window.Position = startSample;
+        window.SampleSeries = NoiseGenerator.Instance;
+    }
+
+    /// <summary>
+    /// Converts the top of the signal, offset plus amplitude, and keeps it as the window's MaxCode.
+    /// </summary>
+    private void CapturePrimary(out short code)
+    {
+        code = this.converters(this.offset + this.amplitude, ref this.overflow);
+        this.source.MaxCode = code;
+    }
+
+    /// <summary>
+    /// Converts the bottom of the signal, offset minus amplitude, and keeps it as the window's
+    /// MinCode.
+    /// </summary>
+    private void CaptureSecondary(out short code)
+    {
+        code = this.converters(this.offset - this.amplitude, ref this.overflow);
+        this.source.MinCode = code;
+    }
+
+    private void CaptureBoth(out short primary, out short secondary)
+    {
+        this.CapturePrimary(out primary);
+        this.CaptureSecondary(out secondary);
+    }
+
+    public bool SetWaveform(float frequency, float amplitude, float offset, Velbebex.Common.DalDefinitions.WaveType waveType)
     {
         bool result = true;
         if (this.running)
@@ -201,19 +256,19 @@ public partial class SignalGenerator
                 this.waveType = waveType;
                 switch (this.waveType)
                 {
-                    case Pico.Common.DalDefinitions.WaveType.Gaussian:
+                    case Velbebex.Common.DalDefinitions.WaveType.Gaussian:
                         // For the table-based shapes the caller's offset is replaced by the mean
                         // of the shape's table, divided by 1000 to match the scaling used in
                         // ComputeSample.
                         this.offset = SignalGenerator.Average(global::i.b) / 1000f;
                         break;
-                    case Pico.Common.DalDefinitions.WaveType.Sinc:
+                    case Velbebex.Common.DalDefinitions.WaveType.Sinc:
                         this.offset = SignalGenerator.Average(global::i.a) / 1000f;
                         break;
-                    case Pico.Common.DalDefinitions.WaveType.DCVoltage:
+                    case Velbebex.Common.DalDefinitions.WaveType.DCVoltage:
                         this.offset = SignalGenerator.Average(global::i.d) / 1000f;
                         break;
-                    case Pico.Common.DalDefinitions.WaveType.HalfSine:
+                    case Velbebex.Common.DalDefinitions.WaveType.HalfSine:
                         this.offset = SignalGenerator.Average(global::i.c) / 1000f;
                         break;
                 }
@@ -259,7 +314,7 @@ public partial class SignalGenerator
                 this.frequency = frequency;
                 this.amplitude = amplitude;
                 this.offset = offset;
-                this.waveType = Pico.Common.DalDefinitions.WaveType.Arbitrary;
+                this.waveType = Velbebex.Common.DalDefinitions.WaveType.Arbitrary;
                 // Keeps a private copy, so later changes to the caller's array have no effect.
                 this.customWaveform = new short[samples.Length];
                 Array.Copy(samples, this.customWaveform, this.customWaveform.Length);
@@ -283,25 +338,25 @@ public partial class SignalGenerator
     public uint StreamSamples(float time, uint startIndex, uint count, uint step)
     {
         bool written = false;
-        Pico.Common.DalDefinitions.WaveType savedWaveType = this.waveType;
+        Velbebex.Common.DalDefinitions.WaveType savedWaveType = this.waveType;
         float savedGain = this.GetGain();
-        Pico.Common.DalDefinitions.Coupling savedCoupling = this.coupling;
+        Velbebex.Common.DalDefinitions.Coupling savedCoupling = this.coupling;
         float savedAmplitude = this.amplitude;
         float savedOffset = this.offset;
         // Gain is loaded from the source's threshold and offset from its trigger level;
         // ComputeSample reads these fields.
-        this.waveType = this.source.GetWaveform();
-        this.coupling = this.source.GetInputCoupling();
-        this.SetGain(this.source.GetThreshold());
-        this.amplitude = this.source.GetAmplitude();
-        this.offset = this.source.GetTriggerLevel();
+        this.waveType = this.source.Waveform;
+        this.coupling = this.source.InputCoupling;
+        this.SetGain(this.source.Threshold);
+        this.amplitude = this.source.Amplitude;
+        this.offset = this.source.TriggerLevel;
         if (!this.running)
         {
             // When the generator is not running, the output is raw noise scaled by Scale/100.
             for (uint index = 0u; index < count; index += 1u)
             {
                 float value = this.source.ReadSample((ulong)index);
-                value = (float)((double)value * ((double)this.source.GetScale() / 100.0));
+                value = (float)((double)value * ((double)this.source.Scale / 100.0));
                 // count >= index + 1 is always true inside the loop, so forceWrite is true for
                 // every sample.
                 written = this.sampleWriters(value, count >= index + 1u);
@@ -316,14 +371,14 @@ public partial class SignalGenerator
         }
         else
         {
-            double startPhase = 6.283185307179586 * this.GetFrequency() * this.source.GetOffset();
-            double phaseStep = this.source.GetMaximum();
+            double startPhase = 6.283185307179586 * this.GetFrequency() * this.source.Offset;
+            double phaseStep = this.source.Maximum;
             // Wraps the starting phase into [0, 2π) before adding the extra term.
             startPhase = SignalGenerator.Modulo(startPhase, 6.283185307179586);
-            startPhase += this.source.GetMaximum() * this.source.GetOffset();
+            startPhase += this.source.Maximum * this.source.Offset;
             for (uint index = 0u; index < count; index += step)
             {
-                float sample = this.ComputeSample(startPhase, phaseStep, index + startIndex + this.channelTrigger.GetSampleOffset() + this.source.GetPosition(), this.source.GetSampleIndex() + this.sampleOffset + index, true);
+                float sample = this.ComputeSample(startPhase, phaseStep, index + startIndex + this.channelTrigger.GetSampleOffset() + this.source.Position, this.source.FirstSample + this.sampleOffset + index, true);
                 // Flags the last sample of the step-strided run, so writers can flush.
                 written = this.sampleWriters(sample, index + step >= count);
                 if (!written)
@@ -339,6 +394,16 @@ public partial class SignalGenerator
         this.amplitude = savedAmplitude;
         this.offset = savedOffset;
         return count;
+    }
+
+    /// <summary>
+    /// One streamed sample: the signal at the drawn phase for sample sampleOffset + index,
+    /// converted to a code by the converters.
+    /// </summary>
+    public short NextSample(uint index, ref short overflow)
+    {
+        float sample = this.ComputeSample(this.phase, 6.283185307179586 * this.frequency * this.sampleInterval * 1E-09, this.sampleOffset + index, this.source.FirstSample + index, true);
+        return this.converters(sample, ref overflow);
     }
 
     public double GetPhaseRate()
@@ -386,10 +451,10 @@ public partial class SignalGenerator
             int length;
             switch (this.waveType)
             {
-                case Pico.Common.DalDefinitions.WaveType.Sine:
+                case Velbebex.Common.DalDefinitions.WaveType.Sine:
                     value = this.amplitude * Math.Sin((double)angle);
                     break;
-                case Pico.Common.DalDefinitions.WaveType.Triangle:
+                case Velbebex.Common.DalDefinitions.WaveType.Triangle:
                     // Triangle goes from -A at angle 0 up to +A at π, then back down to -A at 2π.
                     if (angle < 3.141592653589793)
                     {
@@ -400,16 +465,16 @@ public partial class SignalGenerator
                         value = -2f * this.amplitude / 3.141592653589793 * angle + 3f * this.amplitude;
                     }
                     break;
-                case Pico.Common.DalDefinitions.WaveType.Square:
+                case Velbebex.Common.DalDefinitions.WaveType.Square:
                     value = (angle < 3.141592653589793) ? this.amplitude : -this.amplitude;
                     break;
-                case Pico.Common.DalDefinitions.WaveType.RampUp:
+                case Velbebex.Common.DalDefinitions.WaveType.RampUp:
                     value = this.amplitude * (angle / 3.141592653589793 - 1.0);
                     break;
-                case Pico.Common.DalDefinitions.WaveType.RampDown:
+                case Velbebex.Common.DalDefinitions.WaveType.RampDown:
                     value = this.amplitude * (1.0 - angle / 3.141592653589793);
                     break;
-                case Pico.Common.DalDefinitions.WaveType.Arbitrary:
+                case Velbebex.Common.DalDefinitions.WaveType.Arbitrary:
                     length = this.customWaveform.Length;
                     // Maps [0, 2π) onto the sample index. Example: with 1024 samples and position
                     // π, the index is 512.
@@ -418,22 +483,22 @@ public partial class SignalGenerator
                     // code 0 gives about -A.
                     value = this.amplitude * (this.customWaveform[(int)position] - 2047) / 2048f;
                     break;
-                case Pico.Common.DalDefinitions.WaveType.Sinc:
+                case Velbebex.Common.DalDefinitions.WaveType.Sinc:
                     length = global::i.a.Length;
                     position = position * length / 12.566371f % length;
                     value = global::i.a[(int)position] / 1000.0;
                     break;
-                case Pico.Common.DalDefinitions.WaveType.Gaussian:
+                case Velbebex.Common.DalDefinitions.WaveType.Gaussian:
                     length = global::i.b.Length;
                     position = position * length / 12.566371f % length;
                     value = global::i.b[(int)position] / 1000.0;
                     break;
-                case Pico.Common.DalDefinitions.WaveType.DCVoltage:
+                case Velbebex.Common.DalDefinitions.WaveType.DCVoltage:
                     length = global::i.d.Length;
                     position = position * length / 12.566371f % length;
                     value = global::i.d[(int)position] / 1000.0;
                     break;
-                case Pico.Common.DalDefinitions.WaveType.HalfSine:
+                case Velbebex.Common.DalDefinitions.WaveType.HalfSine:
                     length = global::i.c.Length;
                     position = position * length / 12.566371f % length;
                     value = global::i.c[(int)position] / 1000.0;
@@ -441,39 +506,39 @@ public partial class SignalGenerator
             }
             switch (this.waveType)
             {
-                case Pico.Common.DalDefinitions.WaveType.Sine:
-                case Pico.Common.DalDefinitions.WaveType.Square:
-                case Pico.Common.DalDefinitions.WaveType.Triangle:
-                case Pico.Common.DalDefinitions.WaveType.RampUp:
-                case Pico.Common.DalDefinitions.WaveType.RampDown:
-                case Pico.Common.DalDefinitions.WaveType.Arbitrary:
+                case Velbebex.Common.DalDefinitions.WaveType.Sine:
+                case Velbebex.Common.DalDefinitions.WaveType.Square:
+                case Velbebex.Common.DalDefinitions.WaveType.Triangle:
+                case Velbebex.Common.DalDefinitions.WaveType.RampUp:
+                case Velbebex.Common.DalDefinitions.WaveType.RampDown:
+                case Velbebex.Common.DalDefinitions.WaveType.Arbitrary:
                     // With DC coupling, the offset and the gain field are added to the value; with
                     // other coupling nothing is added.
-                    value += (this.GetCoupling() == Pico.Common.DalDefinitions.Coupling.DC) ? (this.offset + this.GetGain()) : 0.0;
+                    value += (this.GetCoupling() == Velbebex.Common.DalDefinitions.Coupling.VELBEBEX_DC) ? (this.offset + this.GetGain()) : 0.0;
                     break;
-                case Pico.Common.DalDefinitions.WaveType.Sinc:
-                case Pico.Common.DalDefinitions.WaveType.Gaussian:
-                case Pico.Common.DalDefinitions.WaveType.HalfSine:
-                case Pico.Common.DalDefinitions.WaveType.DCVoltage:
+                case Velbebex.Common.DalDefinitions.WaveType.Sinc:
+                case Velbebex.Common.DalDefinitions.WaveType.Gaussian:
+                case Velbebex.Common.DalDefinitions.WaveType.HalfSine:
+                case Velbebex.Common.DalDefinitions.WaveType.DCVoltage:
                     // Table shapes subtract the offset unless coupling is DC, which removes the
                     // table mean set in SetWaveform.
-                    value -= (this.GetCoupling() == Pico.Common.DalDefinitions.Coupling.DC) ? 0.0 : ((double)this.offset);
+                    value -= (this.GetCoupling() == Velbebex.Common.DalDefinitions.Coupling.VELBEBEX_DC) ? 0.0 : ((double)this.offset);
                     break;
             }
         }
         float noise = this.source.ReadSample(noiseIndex);
         // Noise is always added, whether or not the generator is running, at half the weight used
         // in StreamSamples (Scale/200).
-        value += (double)noise * ((double)this.source.GetScale() / 200.0);
+        value += (double)noise * ((double)this.source.Scale / 200.0);
         return (float)value;
     }
 
-    public Pico.Common.DalDefinitions.Coupling GetCoupling()
+    public Velbebex.Common.DalDefinitions.Coupling GetCoupling()
     {
         return this.coupling;
     }
 
-    public void SetCoupling(Pico.Common.DalDefinitions.Coupling coupling)
+    public void SetCoupling(Velbebex.Common.DalDefinitions.Coupling coupling)
     {
         this.coupling = coupling;
     }
@@ -496,6 +561,11 @@ public partial class SignalGenerator
     public void SetSource(ChannelState source)
     {
         this.source = source;
+    }
+
+    public L.RangeSetting GetRangeSelection()
+    {
+        return this.source.Range;
     }
 
     /// <summary>
@@ -546,6 +616,33 @@ public partial class SignalGenerator
     public void SetTrigger(TriggerController trigger)
     {
         this.trigger = trigger;
+    }
+
+    /// <summary>
+    /// Worker thread body: each capture waits until the trigger, if any, is forced or its hold-off
+    /// has passed, then marks the window captured and signals the completion handle.
+    /// </summary>
+    private void GeneratorLoop()
+    {
+        while (this.IsAlive())
+        {
+            this.wakeEvent.WaitOne();
+            this.wakeEvent.Reset();
+            if (this.generating)
+            {
+                while (this.IsAlive() && this.trigger != null && !this.trigger.IsForced() && !this.trigger.ArmTrigger())
+                {
+                    System.Threading.Thread.Sleep(1);
+                }
+                this.source.IsCapturing = true;
+                this.source.IsDisplayed = !this.suppressed;
+                this.generating = false;
+                if (this.completionHandle != null)
+                {
+                    this.completionHandle.Set();
+                }
+            }
+        }
     }
 
     public void Stop()

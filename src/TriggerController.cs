@@ -1,4 +1,5 @@
 using System;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 public partial class TriggerController
 {
@@ -18,7 +19,7 @@ public partial class TriggerController
 
     private L.TriggerHandler handler;
 
-    private L.RangeSettings range;
+    private L.RangeSetting range;
 
     private ulong triggerSample;
 
@@ -43,7 +44,7 @@ public partial class TriggerController
         this.sampleCount = 0ul;
     }
 
-    public void Configure(double threshold, double hysteresis, L.TriggerHandler handler, L.RangeSettings range)
+    public void Configure(double threshold, double hysteresis, L.TriggerHandler handler, L.RangeSetting range)
     {
         this.hysteresis = hysteresis;
         this.threshold = threshold;
@@ -94,14 +95,14 @@ public partial class TriggerController
         return result;
     }
 
-    public L.RangeSettings GetRange()
+    public L.RangeSetting GetRange()
     {
         return this.range;
     }
 
     public bool HasHandler()
     {
-        return this.triggerCallback != null;
+        return this.handler != null;
     }
 
     public bool IsTriggered()
@@ -143,7 +144,7 @@ public partial class TriggerController
     public void Reset()
     {
         this.armed = false;
-        this.sampleCounter = 0;
+        this.sampleCount = 0;
         this.SetForced(false);
         this.fired = false;
         this.sessionId = Guid.Empty;

@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Velbebex.Common.DalDefinitions;
+using Xunit;
+using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
+
+public class StreamingTests
+{
+    private const int Overview = 1000;
+
+    private sealed class Call
+    {
+        public int Count;
+        public uint Start;
+        public uint TriggerAt;
+        public short Triggered;
+        public short Stopped;
+        public short[] A;
+        public short[] B;
+    }
+
+    private static SamplingDriver Start(Rig rig, TriggerController trigger, float interval, uint pre, uint post, short[] a, short[] b)
+    {
+        SamplingDriver driver = new SamplingDriver(new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), rig.Channels, 2);
+        driver.Interval = interval;
+        driver.PreTriggerSamples = pre;
+        driver.PostTriggerSamples = post;
+        driver.AutoStop = true;
+        driver.DownSamplingMode(1, L.AcquisitionMode.Aggregate);
+        driver.OverviewBufferSize = Overview;
+        rig.Channels[0].SetBuffers(a, new short[Overview], L.AcquisitionMode.Aggregate);
+        rig.Channels[1].SetBuffers(b, new short[Overview], L.AcquisitionMode.Aggregate);
+        int ms;
+        Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.StartSampling(trigger, out ms));
+        return driver;
+    }
+
+    private static List<Call> Poll(SamplingDriver driver, short[] a, short[] b, int milliseconds)
+    {
+        List<Call> calls = new List<Call>();
+        DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+        while (DateTime.Now < end && (calls.Count == 0 || calls[calls.Count - 1].Stopped == 0))
+        {
+            Thread.Sleep(2);
+            driver.LatestValues((handle, count, start, overflow, triggerAt, triggered, stopped, parameter) =>
+            {
+                Assert.Equal(2, handle);
+                calls.Add(new Call { Count = count, Start = start, TriggerAt = triggerAt, Triggered = triggered, Stopped = stopped, A = a[(int)start..(int)(start + count)], B = b[(int)start..(int)(start + count)] });
+            }, IntPtr.Zero);
+        }
+        return calls;
+    }
+
+    [Fact]
+    public void StreamsTheWaveformUntilAutoStop()
+    {
+        using (Rig rig = new Rig())
+        {
+            rig.Enable(0, WaveType.Sine, 100f, 1f);
+            rig.Enable(1, WaveType.Square, 100f, 1f);
+            short[] a = new short[Overview], b = new short[Overview];
+            SamplingDriver driver = Start(rig, new TriggerController(), 100000f, 0, 3000, a, b);
+            List<Call> calls = Poll(driver, a, b, 10000);
+
+            int total = 0;
+            foreach (Call call in calls)
+            {
+                // Each batch starts where the last one ended, wrapping at the overview buffer's end.
+                Assert.Equal(total % Overview, (int)call.Start);
+                Assert.InRange(call.Start + call.Count, 0u, (uint)Overview);
+                total += call.Count;
+                for (int index = 1; index + 1 < call.Count; index++)
+                {
+                    // A sine of 100 samples a period: a[i-1] + a[i+1] = 2 cos(2π/100) a[i].
+                    Assert.InRange(call.A[index - 1] + call.A[index + 1] - 2 * Math.Cos(2 * Math.PI / 100) * call.A[index], -6, 6);
+                    Assert.Equal(Rig.Code(1), Math.Abs((int)call.B[index]));
+                }
+            }
+            Assert.Equal(3000, total);
+            Assert.Equal(1, calls[calls.Count - 1].Stopped);
+            uint values;
+            Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.NoOfValues(out values));
+            Assert.Equal(3000u, values);
+
+            int handed = 0;
+            driver.ReadyStreaming = (handle, count, start, overflow, triggerAt, triggered, stopped, parameter) => handed = count;
+            short overflowed;
+            Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.GetValues(0, ref values, 0, out overflowed));
+            Assert.Equal(3000, handed);
+            for (int index = 1; index + 1 < Overview; index++)
+            {
+                Assert.InRange(a[index - 1] + a[index + 1] - 2 * Math.Cos(2 * Math.PI / 100) * a[index], -6, 6);
+            }
+        }
+    }
+
+    [Fact]
+    public void WaitsForTheTriggerUntilItIsForced()
+    {
+        using (Rig rig = new Rig())
+        {
+            rig.Enable(0, WaveType.Sine, 100f, 1f);
+            short[] a = new short[Overview], b = new short[Overview];
+            TriggerController trigger = new TriggerController();
+            trigger.Configure(0, 0, () => { }, L.RangeSetting.Range2V);
+            SamplingDriver driver = Start(rig, trigger, 1000f, 100, 500, a, b);
+
+            Assert.All(Poll(driver, a, b, 100), call => Assert.Equal(0, call.Triggered + call.Stopped));
+            trigger.SetForced(true);
+            List<Call> calls = Poll(driver, a, b, 10000);
+            Assert.Equal(1, calls[calls.Count - 1].Stopped);
+            Assert.Single(calls, call => call.Triggered == 1);
+            uint values;
+            Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.NoOfValues(out values));
+            Assert.Equal(600u, values);
+        }
+    }
+
+    [Fact]
+    public void NoValuesWhileBusyNorAfterAStopBeforeAnyRead()
+    {
+        using (Rig rig = new Rig())
+        {
+            rig.Enable(0, WaveType.Sine, 100f, 1f);
+            SamplingDriver driver = Start(rig, new TriggerController(), 1000f, 0, 100000, new short[Overview], new short[Overview]);
+            uint values;
+            Assert.Equal(StandardDriverStatusCode.VELBEBEX_BUSY, driver.NoOfValues(out values));
+            driver.Stop();
+            Assert.Equal(StandardDriverStatusCode.VELBEBEX_NO_SAMPLES_AVAILABLE, driver.NoOfValues(out values));
+        }
+    }
+}
