@@ -581,6 +581,8 @@ public class ChannelData
         _measurementOverflowFlags = 0;
         this._streamMinimum = this._positiveLimit;
         this._streamMaximum = this._negativeLimit;
+        this._minimum = this._positiveLimit;
+        this._maximum = this._negativeLimit;
         _isFull = false;
         _samplesCollected = 0;
         _overflowRing[0] = 0;

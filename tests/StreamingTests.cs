@@ -20,14 +20,14 @@ public class StreamingTests
         public short[] B;
     }
 
-    private static SamplingDriver Start(Rig rig, TriggerController trigger, float interval, uint pre, uint post, short[] a, short[] b)
+    private static SamplingDriver Start(Rig rig, TriggerController trigger, float interval, uint pre, uint post, short[] a, short[] b, uint ratio = 1)
     {
         SamplingDriver driver = new SamplingDriver(new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), rig.Channels, 2);
         driver.Interval = interval;
         driver.PreTriggerSamples = pre;
         driver.PostTriggerSamples = post;
         driver.AutoStop = true;
-        driver.DownSamplingMode(1, L.AcquisitionMode.Aggregate);
+        driver.DownSamplingMode(ratio, L.AcquisitionMode.Aggregate | L.AcquisitionMode.Decimate);
         driver.OverviewBufferSize = Overview;
         rig.Channels[0].SetBuffers(a, new short[Overview], L.AcquisitionMode.Aggregate);
         rig.Channels[1].SetBuffers(b, new short[Overview], L.AcquisitionMode.Aggregate);
@@ -88,10 +88,43 @@ public class StreamingTests
             short overflowed;
             Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.GetValues(0, ref values, 0, out overflowed));
             Assert.Equal(3000, handed);
-            for (int index = 1; index + 1 < Overview; index++)
+            AssertSine(a, Overview, 100);
+        }
+    }
+
+    private static void AssertSine(short[] values, int count, double samplesPerPeriod)
+    {
+        Assert.Contains(values, value => Math.Abs(value) > Rig.Code(0.9));
+        for (int index = 1; index + 1 < count; index++)
+        {
+            Assert.InRange(values[index - 1] + values[index + 1] - 2 * Math.Cos(2 * Math.PI / samplesPerPeriod) * values[index], -6, 6);
+        }
+    }
+
+    [Fact]
+    public void DecimatesToTheFirstSampleOfEachBlock()
+    {
+        using (Rig rig = new Rig())
+        {
+            // 100 samples a period, 25 after decimating by 4.
+            rig.Enable(0, WaveType.Sine, 1000f, 1f);
+            short[] a = new short[Overview], first = new short[Overview];
+            rig.Channels[0].SetBuffers(first, null, L.AcquisitionMode.Decimate);
+            SamplingDriver driver = Start(rig, new TriggerController(), 10000f, 0, 2000, a, new short[Overview], 4);
+            foreach (Call call in Poll(driver, a, first, 10000))
             {
-                Assert.InRange(a[index - 1] + a[index + 1] - 2 * Math.Cos(2 * Math.PI / 100) * a[index], -6, 6);
+                if (call.Count > 2)
+                {
+                    AssertSine(call.B, call.Count, 25);
+                }
             }
+
+            Array.Clear(first);
+            uint values = 2000;
+            short overflow;
+            driver.ReadyStreaming = (handle, count, start, overflowed, triggerAt, triggered, stopped, parameter) => { };
+            driver.GetValues(0, ref values, 0, out overflow);
+            AssertSine(first, 500, 25);
         }
     }
 

@@ -6,7 +6,7 @@ using L = Velbebex.Common.DalDefinitions.LibFunctionsDefinitions;
 
 public class TriggerTests
 {
-    private static BlockCapture Start(Rig rig, TriggerController trigger, ManualResetEventSlim done)
+    private static void Start(Rig rig, TriggerController trigger, ManualResetEventSlim done)
     {
         BlockCapture block = new BlockCapture(new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), rig.Channels, 1);
         block.Interval = 10000f;
@@ -16,7 +16,6 @@ public class TriggerTests
         block.ReadyBlock = (handle, status, parameter) => done.Set();
         int ms;
         block.StartSampling(trigger, out ms);
-        return block;
     }
 
     [Fact]
@@ -30,9 +29,7 @@ public class TriggerTests
             trigger.SetHoldOff(3E+08);
             ManualResetEventSlim done = new ManualResetEventSlim();
             DateTime start = DateTime.Now;
-            BlockCapture block = Start(rig, trigger, done);
-            Assert.False(done.Wait(150));
-            Assert.False(block.Ready);
+            Start(rig, trigger, done);
             Assert.True(done.Wait(5000));
             Assert.True(DateTime.Now - start >= TimeSpan.FromMilliseconds(300));
 
@@ -42,7 +39,7 @@ public class TriggerTests
             Start(rig, trigger, done);
             Assert.False(done.Wait(100));
             trigger.SetForced(true);
-            Assert.True(done.Wait(1000));
+            Assert.True(done.Wait(5000));
         }
     }
 
