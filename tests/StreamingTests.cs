@@ -13,7 +13,6 @@ public class StreamingTests
     {
         public int Count;
         public uint Start;
-        public uint TriggerAt;
         public short Triggered;
         public short Stopped;
         public short[] A;
@@ -46,7 +45,7 @@ public class StreamingTests
             driver.LatestValues((handle, count, start, overflow, triggerAt, triggered, stopped, parameter) =>
             {
                 Assert.Equal(2, handle);
-                calls.Add(new Call { Count = count, Start = start, TriggerAt = triggerAt, Triggered = triggered, Stopped = stopped, A = a[(int)start..(int)(start + count)], B = b[(int)start..(int)(start + count)] });
+                calls.Add(new Call { Count = count, Start = start, Triggered = triggered, Stopped = stopped, A = a[(int)start..(int)(start + count)], B = b[(int)start..(int)(start + count)] });
             }, IntPtr.Zero);
         }
         return calls;
