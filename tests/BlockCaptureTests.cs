@@ -8,7 +8,7 @@ public class BlockCaptureTests
 {
     private const int Samples = 500;
 
-    private static BlockCapture Configure(Rig rig, SegmentBuffer memory, uint segments, float interval, L.AcquisitionMode mode, uint ratio, Action<StandardDriverStatusCode> ready)
+    internal static BlockCapture Configure(Rig rig, SegmentBuffer memory, uint segments, float interval, L.AcquisitionMode mode, uint ratio, Action<StandardDriverStatusCode> ready)
     {
         BlockCapture block = new BlockCapture(memory, rig.Channels, 1);
         block.Interval = interval;

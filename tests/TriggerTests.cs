@@ -8,12 +8,7 @@ public class TriggerTests
 {
     private static void Start(Rig rig, TriggerController trigger, ManualResetEventSlim done)
     {
-        BlockCapture block = new BlockCapture(new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), rig.Channels, 1);
-        block.Interval = 10000f;
-        block.PostTriggerSamples = 100;
-        block.MemoryChannels = 1;
-        block.DownSamplingMode(1, L.AcquisitionMode.Aggregate);
-        block.ReadyBlock = (handle, status, parameter) => done.Set();
+        BlockCapture block = BlockCaptureTests.Configure(rig, new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), 1, 10000f, L.AcquisitionMode.Aggregate, 1, status => done.Set());
         int ms;
         block.StartSampling(trigger, out ms);
     }
