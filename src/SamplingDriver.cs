@@ -528,7 +528,8 @@ internal partial class SamplingDriver : ISamplingDriver
 
     /// <summary>
     /// Sampling thread body. Every active channel must accept the sample before the counter
-    /// advances; if one refuses, the loop yields and retries.
+    /// advances; if one refuses, the loop yields and retries. The trigger is marked under the same
+    /// lock, so LatestValues cannot read a sample before its trigger check.
     /// </summary>
     private void SamplingLoop(object state)
     {
@@ -554,20 +555,20 @@ internal partial class SamplingDriver : ISamplingDriver
                     Thread.Sleep(0);
                     continue;
                 }
+                // Auto-trigger: forces a trigger once autoTriggerTime, scaled to the interval's
+                // units, worth of samples has passed after the pre-trigger span.
+                if (this.triggerIndex == -1L && this.autoTriggerTime != 0u && this.autoTriggerTime * 1000000.0 / (double)this.interval + this.preTriggerSamples <= this.samplesGenerated)
+                {
+                    this.triggerController.SetForced(true);
+                }
+                if (this.triggerIndex == -1L && this.triggerController.IsForced())
+                {
+                    // Records the trigger both in down-sampled units and as a raw sample index.
+                    this.triggerIndex = this.samplesGenerated / this.downSampleRatio;
+                    this.triggerSampleIndex = this.samplesGenerated;
+                }
+                this.samplesGenerated += 1u;
             }
-            // Auto-trigger: forces a trigger once autoTriggerTime, scaled to the interval's units,
-            // worth of samples has passed after the pre-trigger span.
-            if (this.triggerIndex == -1L && this.autoTriggerTime != 0u && this.autoTriggerTime * 1000000.0 / (double)this.interval + this.preTriggerSamples <= this.samplesGenerated)
-            {
-                this.triggerController.SetForced(true);
-            }
-            if (this.triggerIndex == -1L && this.triggerController.IsForced())
-            {
-                // Records the trigger both in down-sampled units and as a raw sample index.
-                this.triggerIndex = this.samplesGenerated / this.downSampleRatio;
-                this.triggerSampleIndex = this.samplesGenerated;
-            }
-            this.samplesGenerated += 1u;
             if (this.autoStop && this.samplesGenerated >= total && (!this.waitForTrigger || (this.triggerIndex != -1L && this.waitForTrigger && this.samplesGenerated - this.triggerSampleIndex >= this.postTriggerSamples)))
             {
                 break;

@@ -29,7 +29,7 @@ public class BlockCaptureTests
         BlockCapture block = Configure(rig, memory, segments, 10000f, mode, ratio, status => { result = status; done.Set(); });
         int ms;
         Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, block.StartSampling(null, out ms));
-        Assert.True(done.Wait(5000));
+        Assert.True(done.Wait(30000));
         Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, result);
         Assert.Equal(segments, block.CapturesCompleted);
         return block;
@@ -159,8 +159,8 @@ public class BlockCaptureTests
             {
                 ManualResetEventSlim done = new ManualResetEventSlim();
                 StandardDriverStatusCode result = StandardDriverStatusCode.VELBEBEX_BUSY;
-                // 10 ms a sample makes the expected busy time about 2.5 s.
-                BlockCapture block = Configure(rig, new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), 1, 1E+07f, L.AcquisitionMode.Aggregate, 1, status => { result = status; done.Set(); });
+                // 200 ms a sample makes the expected busy time about 50 s, ten times the bound below.
+                BlockCapture block = Configure(rig, new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), 1, 2E+08f, L.AcquisitionMode.Aggregate, 1, status => { result = status; done.Set(); });
                 block.AutoTriggerTime = stop ? 0u : 20u;
                 DateTime start = DateTime.Now;
                 int ms;
@@ -169,8 +169,8 @@ public class BlockCaptureTests
                 {
                     block.Stop();
                 }
-                Assert.True(done.Wait(2000));
-                Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(2));
+                Assert.True(done.Wait(5000));
+                Assert.True(DateTime.Now - start < TimeSpan.FromSeconds(5));
                 Assert.Equal(stop ? StandardDriverStatusCode.VELBEBEX_CANCELLED : StandardDriverStatusCode.VELBEBEX_OK, result);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using Velbebex.Common.DalDefinitions;
 using Xunit;
@@ -35,16 +36,21 @@ public class StreamingTests
         return driver;
     }
 
-    private static List<Call> Poll(SamplingDriver driver, short[] a, short[] b, int milliseconds)
+    /// <summary>
+    /// Polls every gap ms until the run stops, enough values have been delivered or the time is up.
+    /// </summary>
+    private static List<Call> Poll(SamplingDriver driver, short[] a, short[] b, int milliseconds, int gap = 2, int enough = int.MaxValue)
     {
         List<Call> calls = new List<Call>();
+        int delivered = 0;
         DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
-        while (DateTime.Now < end && (calls.Count == 0 || calls[calls.Count - 1].Stopped == 0))
+        while (DateTime.Now < end && delivered < enough && (calls.Count == 0 || calls[calls.Count - 1].Stopped == 0))
         {
-            Thread.Sleep(2);
+            Thread.Sleep(gap);
             driver.LatestValues((handle, count, start, overflow, triggerAt, triggered, stopped, parameter) =>
             {
                 Assert.Equal(2, handle);
+                delivered += count;
                 calls.Add(new Call { Count = count, Start = start, Triggered = triggered, Stopped = stopped, A = a[(int)start..(int)(start + count)], B = b[(int)start..(int)(start + count)] });
             }, IntPtr.Zero);
         }
@@ -56,11 +62,12 @@ public class StreamingTests
     {
         using (Rig rig = new Rig())
         {
-            rig.Enable(0, WaveType.Sine, 100f, 1f);
-            rig.Enable(1, WaveType.Square, 100f, 1f);
+            // 2.5 ms a sample: the overview holds 2.5 s, many times the gap between two polls.
+            rig.Enable(0, WaveType.Sine, 4f, 1f);
+            rig.Enable(1, WaveType.Square, 4f, 1f);
             short[] a = new short[Overview], b = new short[Overview];
-            SamplingDriver driver = Start(rig, new TriggerController(), 100000f, 0, 3000, a, b);
-            List<Call> calls = Poll(driver, a, b, 10000);
+            SamplingDriver driver = Start(rig, new TriggerController(), 2.5E+06f, 0, 1200, a, b);
+            List<Call> calls = Poll(driver, a, b, 30000, 40);
 
             int total = 0;
             foreach (Call call in calls)
@@ -76,17 +83,17 @@ public class StreamingTests
                     Assert.Equal(Rig.Code(1), Math.Abs((int)call.B[index]));
                 }
             }
-            Assert.Equal(3000, total);
+            Assert.Equal(1200, total);
             Assert.Equal(1, calls[calls.Count - 1].Stopped);
             uint values;
             Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.NoOfValues(out values));
-            Assert.Equal(3000u, values);
+            Assert.Equal(1200u, values);
 
             int handed = 0;
             driver.ReadyStreaming = (handle, count, start, overflow, triggerAt, triggered, stopped, parameter) => handed = count;
             short overflowed;
             Assert.Equal(StandardDriverStatusCode.VELBEBEX_OK, driver.GetValues(0, ref values, 0, out overflowed));
-            Assert.Equal(3000, handed);
+            Assert.Equal(1200, handed);
             AssertSine(a, Overview, 100);
         }
     }
@@ -110,7 +117,7 @@ public class StreamingTests
             short[] a = new short[Overview], first = new short[Overview];
             rig.Channels[0].SetBuffers(first, null, L.AcquisitionMode.Decimate);
             SamplingDriver driver = Start(rig, new TriggerController(), 10000f, 0, 2000, a, new short[Overview], 4);
-            foreach (Call call in Poll(driver, a, first, 10000))
+            foreach (Call call in Poll(driver, a, first, 30000))
             {
                 if (call.Count > 2)
                 {
@@ -138,9 +145,13 @@ public class StreamingTests
             trigger.Configure(0, 0, () => { }, L.RangeSetting.Range2V);
             SamplingDriver driver = Start(rig, trigger, 1000f, 100, 500, a, b);
 
-            Assert.All(Poll(driver, a, b, 100), call => Assert.Equal(0, call.Triggered + call.Stopped));
+            // Forced only once more than pre + post values were delivered, which a run without the
+            // trigger would not have gone past.
+            List<Call> waiting = Poll(driver, a, b, 30000, enough: 601);
+            Assert.All(waiting, call => Assert.Equal(0, call.Triggered + call.Stopped));
+            Assert.True(waiting.Sum(call => call.Count) >= 601);
             trigger.SetForced(true);
-            List<Call> calls = Poll(driver, a, b, 10000);
+            List<Call> calls = Poll(driver, a, b, 30000);
             Assert.Equal(1, calls[calls.Count - 1].Stopped);
             Assert.Single(calls, call => call.Triggered == 1);
             uint values;

@@ -25,7 +25,7 @@ public class TriggerTests
             ManualResetEventSlim done = new ManualResetEventSlim();
             DateTime start = DateTime.Now;
             Start(rig, trigger, done);
-            Assert.True(done.Wait(5000));
+            Assert.True(done.Wait(30000));
             Assert.True(DateTime.Now - start >= TimeSpan.FromMilliseconds(300));
 
             trigger = new TriggerController();
@@ -34,7 +34,7 @@ public class TriggerTests
             Start(rig, trigger, done);
             Assert.False(done.Wait(100));
             trigger.SetForced(true);
-            Assert.True(done.Wait(5000));
+            Assert.True(done.Wait(30000));
         }
     }
 
@@ -42,12 +42,13 @@ public class TriggerTests
     public void ArmingKeepsTheFirstTimeAndResetClearsIt()
     {
         TriggerController trigger = new TriggerController();
-        trigger.SetHoldOff(1E+08);
+        // 1 s in nanoseconds.
+        trigger.SetHoldOff(1E+09);
         Assert.False(trigger.ArmTrigger());
-        Thread.Sleep(60);
+        Thread.Sleep(100);
         Assert.False(trigger.ArmTrigger());
-        Thread.Sleep(60);
-        // Measured from the first call, 120 ms ago.
+        Thread.Sleep(950);
+        // Measured from the first call, 1.05 s ago, not from the second.
         Assert.True(trigger.ArmTrigger());
 
         trigger.SetForced(true);
