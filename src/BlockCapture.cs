@@ -178,10 +178,19 @@ internal partial class BlockCapture : ISamplingDriver
         }
 
         // WaitAll limits how many handles it accepts, which caps how many channels this path can
-        // serve.
-        WaitHandle.WaitAll(samplesCollectDone);
+        // serve, and takes none when no channel is enabled.
+        if (samplesCollectDone.Length > 0)
+        {
+            WaitHandle.WaitAll(samplesCollectDone);
+        }
         foreach (ChannelData channel in _selectedChannels)
         {
+            // Only a handle WaitAll waited for is released: a disabled channel's Configure may
+            // still be running and signal its handle.
+            if (channel.IsEnabled())
+            {
+                channel.GetCompletionHandle().Dispose();
+            }
             // Overflow bits are ORed together so a flag from any channel survives; nSamples
             // shrinks to the smallest count any channel produced.
             overflow = (short)(overflow | channel.GetOverflow());
@@ -230,7 +239,15 @@ internal partial class BlockCapture : ISamplingDriver
         _selectedChannels = enabledChanneList.ToArray();
 
         _capturesCompleted = 0;
-        // Auto-reset handles, one for each enabled channel, are created fresh for every run.
+        // Auto-reset handles, one for each enabled channel, are created fresh for every run, after
+        // the last run's handles are released.
+        if (_samplesCollectDone != null)
+        {
+            foreach (EventWaitHandle done in _samplesCollectDone)
+            {
+                done.Dispose();
+            }
+        }
         _samplesCollectDone = new EventWaitHandle[_selectedChannels.Length];
 
         for (int i = 0; i < _samplesCollectDone.Length; ++i)
@@ -268,7 +285,12 @@ internal partial class BlockCapture : ISamplingDriver
         
         _triggerController = triggerController;
         // Each worker signals this handle once it has started; the waits keep the two workers from
-        // starting out of order.
+        // starting out of order. The last run's handles are released first.
+        if (_streamingCompleted != null)
+        {
+            _activateAutoTriggerHandle.Dispose();
+            _streamingCompleted.Dispose();
+        }
         _activateAutoTriggerHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
         _streamingCompleted = new EventWaitHandle(false, EventResetMode.ManualReset);
 
@@ -493,7 +515,10 @@ internal partial class BlockCapture : ISamplingDriver
                 window.Range = channel.GetRange();
                 channel.GetGenerator().Generate(channel.GetTrigger(), _triggerController, _samplesCollectDone[k], window, _timeInterval, 0);
             }
-            WaitHandle.WaitAll(_samplesCollectDone);
+            if (_samplesCollectDone.Length > 0)
+            {
+                WaitHandle.WaitAll(_samplesCollectDone);
+            }
             _capturesCompleted++;
         }
         _streamingCompleted.Set();

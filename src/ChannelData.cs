@@ -38,7 +38,7 @@ public class ChannelData
     private float _maximum;
     private float _minimum;
     private float _samplesBufferDecimate;
-    private short _streamSum;
+    private long _streamSum;
     private short _streamMaximum;
     private short _streamMinimum;
     private short _streamDecimate;
@@ -557,15 +557,16 @@ public class ChannelData
     }
 
     /// <summary>
-    /// Prepares the streaming path: ring positions are kept, and the overflow ring must already
-    /// exist.
+    /// Prepares the streaming path from the first ring slot, where the reader starts; the overflow
+    /// ring must already exist.
     /// </summary>
     public void Reset(uint chunkSizeValue, L.AcquisitionMode mode, uint totalNumberOfSamples)
     {
         uint numberOfSamples = 0;
         if (_bufferOld[0] != null)
         {
-            numberOfSamples = Math.Min((uint)this._bufferOld[0].Length, totalNumberOfSamples);
+            // The second buffer's clamp starts from this one, so both buffers bound the count.
+            numberOfSamples = totalNumberOfSamples = Math.Min((uint)this._bufferOld[0].Length, totalNumberOfSamples);
         }
         if (_bufferOld[1] != null)
         {
@@ -578,6 +579,7 @@ public class ChannelData
         _update = true;
         _totalGeneratedSamples = 0;
         _sampleSum = 0f;
+        _streamSum = 0;
         _measurementOverflowFlags = 0;
         this._streamMinimum = this._positiveLimit;
         this._streamMaximum = this._negativeLimit;
@@ -585,6 +587,7 @@ public class ChannelData
         this._maximum = this._negativeLimit;
         _isFull = false;
         _samplesCollected = 0;
+        _averageSlot = _averageBufferIndex = _streamedSamples = 0;
         _overflowRing[0] = 0;
     }
 
@@ -623,7 +626,6 @@ public class ChannelData
 
     private void CheckPopulateDoneAverage(short measurement)
     {
-        // _streamSum is a short, so large blocks can wrap.
         _streamSum += measurement;
 
         if ((_downSampleFactorMode == L.AcquisitionMode.None) || (

@@ -285,7 +285,8 @@ internal partial class SamplingDriver : ISamplingDriver
         if (this.triggerWrapped && this.wrappedTriggerIndex >= startIndex)
         {
             triggered = true;
-            triggerAt = this.wrappedTriggerIndex;
+            triggerAt = this.wrappedTriggerIndex - startIndex;
+            this.triggerWrapped = false;
         }
         // Advances lastRead by exactly the time the delivered samples cover, so time that was not
         // consumed carries over to the next call.
@@ -352,7 +353,10 @@ internal partial class SamplingDriver : ISamplingDriver
         Velbebex.Common.DalDefinitions.StandardDriverStatusCode status = this.NoOfValues(out available);
         if (status == Velbebex.Common.DalDefinitions.StandardDriverStatusCode.VELBEBEX_OK)
         {
-            uint end = Math.Min(noOfSamples, available);
+            // The range runs from startIndex; noOfSamples becomes the number of values each buffer
+            // received.
+            uint end = (uint)Math.Min((ulong)startIndex + noOfSamples, available);
+            noOfSamples = 0u;
             // Treats a ratio of 0 as 1, which also makes later divisions in LatestValues safe.
             if (this.downSampleRatio == 0u)
             {
@@ -379,6 +383,7 @@ internal partial class SamplingDriver : ISamplingDriver
                     if (channel.IsEnabled())
                     {
                         channel.ProcessSample((uint)(first + (long)index), ref overflow);
+                        noOfSamples = channel.GetSamplesCollected();
                     }
                 }
             }

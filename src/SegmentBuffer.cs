@@ -89,9 +89,9 @@ public class SegmentBuffer
         else
         {
             // Example for the other kind: 3 segments round up to 4, so size = memorySize / 4 -
-            // 103.
+            // 103, or 0 where that is negative.
             uint power = CeilLog2(segments);
-            size = (uint)(memorySize / System.Math.Pow(2, power) - 103);
+            size = (uint)System.Math.Max(memorySize / System.Math.Pow(2, power) - 103, 0);
         }
 
         return size;

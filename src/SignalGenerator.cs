@@ -357,9 +357,8 @@ public partial class SignalGenerator
             {
                 float value = this.source.ReadSample((ulong)index);
                 value = (float)((double)value * ((double)this.source.Scale / 100.0));
-                // count >= index + 1 is always true inside the loop, so forceWrite is true for
-                // every sample.
-                written = this.sampleWriters(value, count >= index + 1u);
+                // Flags the last sample, so writers can flush.
+                written = this.sampleWriters(value, count == index + 1u);
                 if (!written)
                 {
                     // When a writer refuses a sample, the return value becomes the number of
@@ -387,6 +386,8 @@ public partial class SignalGenerator
                     break;
                 }
             }
+            // One sample was written per step.
+            count = (count + step - 1u) / step;
         }
         this.waveType = savedWaveType;
         this.SetGain(savedGain);

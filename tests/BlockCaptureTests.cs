@@ -111,6 +111,22 @@ public class BlockCaptureTests
     }
 
     [Fact]
+    public void AskingPastTheBuffersGivesTheCountWritten()
+    {
+        using (Rig rig = new Rig())
+        {
+            // A ratio of 1000 steps through the generator 10 samples at a time.
+            rig.Enable(0, WaveType.Sine, 1000f, 1f).SetBuffers(new short[100], new short[100], L.AcquisitionMode.Aggregate);
+            BlockCapture block = Capture(rig, new SegmentBuffer(100000, 8, L.SegmentKind.Aligned), 1, L.AcquisitionMode.Aggregate, 1000);
+
+            uint count = 200;
+            short overflow;
+            block.GetValues(0, ref count, 0, out overflow);
+            Assert.Equal(100u, count);
+        }
+    }
+
+    [Fact]
     public void PastTheRangeClampsAndFlagsTheChannel()
     {
         using (Rig rig = new Rig())

@@ -85,7 +85,10 @@ public class SignalGeneratorTests
             Assert.Equal(0f, generator.GetFrequency());
             ChannelState window = new ChannelState(L.Channel.ChannelA, true, L.RangeSetting.Range2V);
             window.Scale = 50f;
+            List<bool> last = new List<bool>();
+            generator.AddSampleWriter((value, flush) => { last.Add(flush); return true; });
             List<float> values = Stream(generator, window);
+            Assert.Equal(new[] { false, false, false, false, false, false, false, true }, last);
             for (int index = 0; index < 8; index++)
             {
                 Assert.Equal(NoiseGenerator.Instance.GetTableValue((ulong)index) * 0.5f, values[index], 5);

@@ -27,7 +27,7 @@ public class StreamingTests
         driver.PreTriggerSamples = pre;
         driver.PostTriggerSamples = post;
         driver.AutoStop = true;
-        driver.DownSamplingMode(ratio, L.AcquisitionMode.Aggregate | L.AcquisitionMode.Decimate);
+        driver.DownSamplingMode(ratio, L.AcquisitionMode.Aggregate | L.AcquisitionMode.Decimate | L.AcquisitionMode.Average);
         driver.OverviewBufferSize = Overview;
         rig.Channels[0].SetBuffers(a, new short[Overview], L.AcquisitionMode.Aggregate);
         rig.Channels[1].SetBuffers(b, new short[Overview], L.AcquisitionMode.Aggregate);
@@ -112,9 +112,10 @@ public class StreamingTests
     {
         using (Rig rig = new Rig())
         {
-            // 100 samples a period, 25 after decimating by 4.
+            // 100 samples a period, 25 after decimating by 4. The first aggregate buffer, the
+            // shorter one, holds 250 of the 500 values.
             rig.Enable(0, WaveType.Sine, 1000f, 1f);
-            short[] a = new short[Overview], first = new short[Overview];
+            short[] a = new short[Overview / 4], first = new short[Overview];
             rig.Channels[0].SetBuffers(first, null, L.AcquisitionMode.Decimate);
             SamplingDriver driver = Start(rig, new TriggerController(), 10000f, 0, 2000, a, new short[Overview], 4);
             foreach (Call call in Poll(driver, a, first, 30000))
@@ -130,7 +131,33 @@ public class StreamingTests
             short overflow;
             driver.ReadyStreaming = (handle, count, start, overflowed, triggerAt, triggered, stopped, parameter) => { };
             driver.GetValues(0, ref values, 0, out overflow);
-            AssertSine(first, 500, 25);
+            Assert.Equal(250u, values);
+            AssertSine(first, 250, 25);
+
+            // Samples 100 to 300 are values 25 to 75.
+            short[] whole = first[..250];
+            values = 200;
+            driver.GetValues(100, ref values, 0, out overflow);
+            Assert.Equal(50u, values);
+            Assert.Equal(whole[25..75], first[..50]);
+        }
+    }
+
+    [Fact]
+    public void AveragesEachBlockOfEachRunFromItsOwnSamples()
+    {
+        using (Rig rig = new Rig())
+        {
+            short[] a = new short[Overview], b = new short[Overview], mean = new short[Overview];
+            rig.Channels[0].SetBuffers(mean, null, L.AcquisitionMode.Average);
+            foreach (float volts in new[] { 1f, 0.5f })
+            {
+                // A square wave at 0 Hz holds volts or -volts. 1100 samples in blocks of 200 leave
+                // the last block part-filled when the run stops.
+                rig.Enable(0, WaveType.Square, 0f, volts);
+                Poll(Start(rig, new TriggerController(), 1000f, 0, 1100, a, b, 200), a, b, 30000);
+                Assert.All(mean[..5], value => Assert.Equal(Rig.Code(volts), Math.Abs((int)value)));
+            }
         }
     }
 
